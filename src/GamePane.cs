@@ -6,6 +6,8 @@
  * either hides the splash or calls ShowFailure. The website pane turns navigation to the game
  * entry page into a call to returnToGame, and Release makes later async continuations and events
  * do nothing.
+ * Before the browser, RefreshPage waits for the game service, one wait shared by all panes;
+ * Release also clears the asset cache.
  */
 using System;
 using System.Drawing;
@@ -16,11 +18,14 @@ using Microsoft.VisualBasic;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
-internal sealed class GamePane : UserControl
+internal sealed partial class GamePane : UserControl
 {
-    private const string Origin = "https://galaxy.example/";
+    /// <summary>
+    /// The game service's origin, from YINHE_WORLD_ORIGIN where set; the pages are built from it.
+    /// </summary>
+    private static readonly string Origin = Environment.GetEnvironmentVariable("YINHE_WORLD_ORIGIN") ?? "https://galaxy.example/";
     public const string GameName = "银河世界";
-    private const string EntryPage = "https://galaxy.example/prototypes/main_city_builder.html";
+    private static readonly string EntryPage = Origin + "prototypes/main_city_builder.html";
     private const string ProfileFolder = "WebView2Public";
     private static readonly Uri EntryAddress = new Uri(EntryPage);
     public static readonly Color WindowBackground = Color.FromArgb(11, 25, 34);
@@ -127,6 +132,14 @@ internal sealed class GamePane : UserControl
         splash.BringToFront();
         try
         {
+            // One wait is shared by all panes while it runs; a finished wait is never reused, so a
+            // retry after failure probes the server again.
+            if (serviceConnection == null || serviceConnection.IsCompleted)
+                serviceConnection = WaitForService();
+            var state = await serviceConnection;
+            if (state != ServiceState.Ready)
+                throw new InvalidOperationException("试玩服暂未就绪，请稍后重试。");
+            if (IsDisposed || closing) return;
             var pending = BrowserEnvironment();
             if (IsDisposed || closing) return;
             if (game.CoreWebView2 == null)
@@ -156,10 +169,17 @@ internal sealed class GamePane : UserControl
             }
             if (IsDisposed || closing) return;
             var browser = game.CoreWebView2;
+            // Cached assets are cleared before every navigation, retries included.
+            await browser.Profile.ClearBrowsingDataAsync(AssetCache);
+            // The Network domain is enabled first so the cache-disable call that follows takes
+            // effect for this browser.
+            await browser.CallDevToolsProtocolMethodAsync("Network.enable", "{}");
+            await browser.CallDevToolsProtocolMethodAsync("Network.setCacheDisabled", "{\"cacheDisabled\":true}");
+            if (IsDisposed || closing) return;
             // After a successful load a retry reloads the page; otherwise, on the first load or
             // after ShowFailure cleared the flag, it navigates to the start page.
             if (hasLoadedPage) browser.Reload();
-            else browser.Navigate(IsWebsite ? "https://galaxy.example/index.html" : EntryPage);
+            else browser.Navigate(IsWebsite ? Origin + "index.html" : EntryPage);
         }
         catch (Exception exception)
         {
@@ -174,11 +194,14 @@ internal sealed class GamePane : UserControl
         }
     }
 
-    public void Release()
+    public Task Release()
     {
         // Turns later RefreshPage calls and navigation events into no-ops.
+        // Later calls get the same task, so the clear runs once.
         closing = true;
         navigationTimeout.Stop();
+        if (cleanupTask == null) cleanupTask = ClearAssetCache();
+        return cleanupTask;
     }
 
     protected override void Dispose(bool disposing)

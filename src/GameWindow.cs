@@ -271,7 +271,7 @@ internal sealed class GameWindow : Form
         this.SelectSlot(slot);
 
         // 开启游戏
-        pane.Start();
+        pane.RefreshPage();
     }
 
     /// <summary>切换活动游戏页：隐藏其余游戏页</summary>
@@ -304,7 +304,7 @@ internal sealed class GameWindow : Form
         }
 
         // 激活游戏页
-        pane.FocusGame();
+        pane.FocusPage();
 
         // 更新按钮
         this.UpdateButtons();
