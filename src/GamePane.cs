@@ -139,7 +139,6 @@ internal sealed partial class GamePane : UserControl
             var state = await serviceConnection;
             if (state != ServiceState.Ready)
                 throw new InvalidOperationException("试玩服暂未就绪，请稍后重试。");
-            if (IsDisposed || closing) return;
             var pending = BrowserEnvironment();
             if (IsDisposed || closing) return;
             if (game.CoreWebView2 == null)
