@@ -12,7 +12,7 @@ internal sealed class CaptionStrip : ToolStrip
         if (m.Msg == 0x0084 /* WM_NCHITTEST */)
         {
             // 获取鼠标位置处的子项目
-            Point p = PointToClient(new Point(m.LParam.ToInt32()));
+            Point p = PointToClient(new Point(unchecked((int)m.LParam.ToInt64())));
             // LParam packs screen coordinates as low word x and high word y; new Point(int)
             // unpacks them.
             ToolStripItem item = GetItemAt(p);

@@ -72,6 +72,11 @@ internal sealed partial class GamePane
                 ex.Response?.Dispose();
                 return ServiceState.Starting;
             }
+            catch (ArgumentException)
+            {
+                // A body that is not JSON, as a service still starting may send, reads as Starting.
+                return ServiceState.Starting;
+            }
         }
     }
 

@@ -232,7 +232,7 @@ internal sealed class GameWindow : Form
         if (m.Msg == 0x0084 /* WM_NCHITTEST */ && m.Result == (IntPtr)1 /* HTCLIENT */ && this.caption != null)
         {
             // 获取鼠标命中测试处
-            Point p = this.caption.PointToClient(new Point(m.LParam.ToInt32()));
+            Point p = this.caption.PointToClient(new Point(unchecked((int)m.LParam.ToInt64())));
 
             // 获取鼠标在工具条处项目
             ToolStripItem item = this.caption.GetItemAt(p);

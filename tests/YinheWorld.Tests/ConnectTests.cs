@@ -24,7 +24,8 @@ public class ConnectTests
     [Fact]
     public void ServiceNotYetReady_OneSharedWaitProbesUntilReady()
     {
-        // Each answer misses one part of ready: the status code, the status, the client build key.
+        // Each answer misses one part of ready: a JSON body, the status code, the status, the client build key.
+        Service.NotReadyAnswers.Enqueue(Tuple.Create(200, "starting"));
         Service.NotReadyAnswers.Enqueue(Tuple.Create(503, GameService.ReadyAnswer));
         Service.NotReadyAnswers.Enqueue(Tuple.Create(200, "{\"status\":\"starting\",\"requiredClientBuild\":\"1\"}"));
         Service.NotReadyAnswers.Enqueue(Tuple.Create(200, "{\"status\":\"ready\"}"));
@@ -34,7 +35,7 @@ public class ConnectTests
         var second = OpenTab(window);
         Ui(() => Assert.Equal("正在连接银河世界…", SplashText(second)));
         WaitFor(() => Loaded(first) && Loaded(second));
-        Assert.Equal(4, Service.Probes - probes);
+        Assert.Equal(5, Service.Probes - probes);
         Close(window);
     }
 
