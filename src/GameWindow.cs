@@ -119,14 +119,14 @@ internal sealed class GameWindow : Form
         }
 
         // 添加游戏页关闭按钮（总是关闭当前激活的游戏页）
-        this.closeCurrent = this.AddButton("×", "关闭当前游戏页", async (param0, param1) => await this.CloseSelectedTab());
+        this.closeCurrent = this.AddButton("×", "关闭当前游戏页", async (sender, e) => await this.CloseSelectedTab());
 
         // 添加多开按钮
-        this.multiOpen = this.AddButton("＋ 多开", "新开游戏页（最多三页）", (param0, param1) => this.OpenTab());
+        this.multiOpen = this.AddButton("＋ 多开", "新开游戏页（最多三页）", (sender, e) => this.OpenTab());
         this.multiOpen.ForeColor = CaptionRenderer.Accent;
 
         // 添加关闭按钮
-        ToolStripButton closeWindow = this.AddWindowButton("\uE8BB" /* 关闭 */, "关闭窗口", (param0, param1) => this.Close());
+        ToolStripButton closeWindow = this.AddWindowButton("\uE8BB" /* 关闭 */, "关闭窗口", (sender, e) => this.Close());
         // CaptionRenderer matches this exact name to paint the red hover fill, so both must stay
         // the same.
         closeWindow.Name = "closeWindow";
