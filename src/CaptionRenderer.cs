@@ -13,11 +13,8 @@ internal sealed class CaptionRenderer : ToolStripProfessionalRenderer
         // 用画笔
         using (Pen pen = new Pen(Color.FromArgb(48, 72, 82)))
         {
-            // 设置线之间距离
-            const int d = 0;
-
             // 画底部分隔线
-            e.Graphics.DrawLine(pen, d, e.ToolStrip.Height - 1, e.ToolStrip.Width, e.ToolStrip.Height - 1);
+            e.Graphics.DrawLine(pen, 0, e.ToolStrip.Height - 1, e.ToolStrip.Width, e.ToolStrip.Height - 1);
         }
     }
 
