@@ -63,7 +63,7 @@ internal sealed class GameWindow : Form
         this.slots = new GamePane[3];
         // The length of three sets the page limit; OpenTab and UpdateButtons take it from
         // slots.Length.
-        this.tabs = new ToolStripButton[3];
+        this.tabs = new ToolStripButton[this.slots.Length];
         this.caption = new CaptionStrip();
         this.viewport = new Panel { Dock = DockStyle.Fill };
 
