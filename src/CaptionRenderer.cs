@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-/// <summary>无边框窗口的字幕栏绘制器：分隔线、悬停、选中状态、关闭窗口按钮</summary>
+/// <summary>无边框窗口的标题栏绘制器：分隔线、悬停、选中状态、关闭窗口按钮</summary>
 internal sealed class CaptionRenderer : ToolStripProfessionalRenderer
 {
     // 强调色：青绿色

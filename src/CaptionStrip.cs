@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-/// <summary>无边框窗口的自绘字幕栏：空白区域可直接拖动，按钮保持交互</summary>
+/// <summary>无边框窗口的自绘标题栏：空白区域可直接拖动，按钮保持交互</summary>
 internal sealed class CaptionStrip : ToolStrip
 {
     /// <summary>重写消息处理过程</summary>

@@ -15,7 +15,7 @@ internal sealed class GameWindow : Form
     /// </summary>
     private readonly ToolStripButton[] tabs;
 
-    // 字幕栏
+    // 标题栏
     private readonly CaptionStrip caption;
     // 游戏页的宿主区域
     private readonly Panel viewport;
@@ -86,7 +86,7 @@ internal sealed class GameWindow : Form
         // 设置窗口启动位置
         this.StartPosition = FormStartPosition.CenterScreen;
 
-        // 字幕栏
+        // 标题栏
         this.caption.Dock = DockStyle.Top;
         // AutoSize is off so the fixed Height below is kept rather than being sized to the items.
         this.caption.AutoSize = false;
@@ -137,7 +137,7 @@ internal sealed class GameWindow : Form
         // 添加最小化按钮
         this.AddWindowButton("\uE921" /* 最小化 */, "最小化", delegate { this.WindowState = FormWindowState.Minimized; });
 
-        // 将组件添加到窗口（标签页宿主区域，然后是字幕栏）
+        // 将组件添加到窗口（标签页宿主区域，然后是标题栏）
         this.Controls.Add(this.viewport);
         // Added last, the caption is docked first at the top, so the Fill viewport takes only the
         // space below it.
@@ -174,7 +174,7 @@ internal sealed class GameWindow : Form
         // 绑定项目事件
         item.Click += click;
 
-        // 将项目添加到字幕栏
+        // 将项目添加到标题栏
         this.caption.Items.Add(item);
 
         return item;
@@ -237,7 +237,7 @@ internal sealed class GameWindow : Form
             // 获取鼠标在工具条处项目
             ToolStripItem item = this.caption.GetItemAt(p);
 
-            // 如果鼠标在字幕栏范围内
+            // 如果鼠标在标题栏范围内
             if (this.caption.ClientRectangle.Contains(p))
             {
                 // 如果是空白或标签
