@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Xunit;
 using static Harness;
 
-/// <summary>Job 9: the caption strip's hit test, the maximized bounds and the renderer.</summary>
+/// <summary>The caption strip's hit test, the maximized bounds and the renderer.</summary>
 public class CaptionTests
 {
     private static Message Send(Control control, Type type, int msg, IntPtr lParam)

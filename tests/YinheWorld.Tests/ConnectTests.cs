@@ -3,7 +3,7 @@ using System.Linq;
 using Xunit;
 using static Harness;
 
-/// <summary>Jobs 3 and 4: a tab waits for the game service, loads the entry page, or fails and retries.</summary>
+/// <summary>A tab waits for the game service, loads the entry page, or fails and retries.</summary>
 public class ConnectTests
 {
     public ConnectTests()

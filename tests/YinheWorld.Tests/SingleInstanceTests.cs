@@ -5,7 +5,7 @@ using System.Threading;
 using Xunit;
 using static Harness;
 
-/// <summary>Job 2: the built program started twice.</summary>
+/// <summary>The built program started twice.</summary>
 public class SingleInstanceTests
 {
     private static Process Start()

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Xunit;
 using static Harness;
 
-/// <summary>Jobs 1 and 5–8: the window, its tabs and its caption buttons.</summary>
+/// <summary>The window, its tabs and its caption buttons.</summary>
 public class WindowTests
 {
     public WindowTests()
